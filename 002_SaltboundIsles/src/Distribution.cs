@@ -95,7 +95,7 @@ namespace SaltboundIsles
     /// </summary>
     internal static class Distribution
     {
-        private static readonly Uri Origin = new Uri("https://play.britevan.nl/downloads/");
+        private static readonly Uri Origin = new Uri(string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("SALTBOUND_DOWNLOADS")) ? "https://play.britevan.nl/downloads/" : Environment.GetEnvironmentVariable("SALTBOUND_DOWNLOADS"));
         private const string AppName = "Saltbound Isles";
         private const string AppFile = "Saltbound Isles.exe";
         private const string ReleasePrefix = "Saltbound-Isles-Windows-x64-";
