@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -104,6 +105,22 @@ namespace SaltboundIsles.Tests
 		}
 
 		[Fact]
+		public void TheGameStartsTheLocalSeaOnTheGivenPort()
+		{
+			// touch stands in for the sea server here: it leaves a file named after its argument.
+			string home = Local.TempFolder();
+			ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(Local.Bin, "Saltbound Isles.exe") + "\" --local 8123") { UseShellExecute = false };
+			info.EnvironmentVariables["SALTBOUND_DESKTOP_HOME"] = home;
+			info.EnvironmentVariables["SALTBOUND_SEA_SERVER"] = "touch";
+			using (Process game = Process.Start(info))
+			{
+				for (int wait = 0; wait < 100 && !File.Exists(Path.Combine(home, "sea", "8123")); wait++) { Thread.Sleep(100); }
+				game.Kill();
+			}
+			Assert.True(File.Exists(Path.Combine(home, "sea", "8123")));
+		}
+
+		[Fact]
 		public void FailureScreenShowsWhyAndTryAgainLaunchesAgain()
 		{
 			OnWindow("/bin/false", async (window, sea) =>
@@ -161,10 +178,10 @@ namespace SaltboundIsles.Tests
 			{
 				await Opened(window);
 				CoreWebView2 core = Game(window).CoreWebView2;
-				bool cancelled = false;
+				bool cancelled = false, failed = false;
 				int completed = 0;
 				core.NavigationStarting += (sender, args) => cancelled = args.Cancel;
-				core.NavigationCompleted += (sender, args) => completed++;
+				core.NavigationCompleted += (sender, args) => { completed++; failed |= Startup(window).Visible; };
 				core.Navigate("http://127.0.0.2/");
 				Assert.True(cancelled);
 				var newWindow = new CoreWebView2NewWindowRequestedEventArgs();
@@ -174,7 +191,7 @@ namespace SaltboundIsles.Tests
 				core.Navigate(sea + "missing");
 				core.Navigate(sea);
 				await Until(() => completed == 2);
-				Assert.False(Startup(window).Visible);
+				Assert.False(failed);
 			});
 		}
 	}
