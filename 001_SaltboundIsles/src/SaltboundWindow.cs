@@ -177,7 +177,7 @@ namespace SaltboundIsles
 							startup.Fail("Could not reach the sea server. Try again in a moment.");
 						}
 					};
-					core.WebMessageReceived += WebShortcut;
+					core.WebMessageReceived += HandleWebMessage;
 					await core.AddScriptToExecuteOnDocumentCreatedAsync(@"
                         Object.defineProperty(window, 'saltboundDesktop', { value: true });
                         addEventListener('keydown', event => {
@@ -213,7 +213,7 @@ namespace SaltboundIsles
 			}
 		}
 
-		void WebShortcut(object sender, CoreWebView2WebMessageReceivedEventArgs args)
+		void HandleWebMessage(object sender, CoreWebView2WebMessageReceivedEventArgs args)
 		{
 			// Messages from pages of any other origin are ignored.
 			if (!SameOrigin(args.Source))
