@@ -81,10 +81,7 @@ namespace SaltboundIsles
 			}
 			finally
 			{
-				if (launchOverlay != null)
-				{
-					launchOverlay.Dispose();
-				}
+				launchOverlay.Dispose();
 			}
 			await OpenSea(true);
 		}
